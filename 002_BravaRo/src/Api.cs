@@ -72,4 +72,9 @@ namespace BravaRo{
         /// </summary>
         public void Logout(){try{if(ValidSession())Request("logout",new{},true);}catch{}finally{Session=Data.Obj(null);Data.Delete("session.bin");}}
     }
+    /// <summary>
+    /// Thrown for a 401 reply: the server no longer accepts the session token.
+    /// </summary>
+    internal sealed class SessionRejectedException:Exception{public SessionRejectedException():base("Войди в аккаунт Енота снова."){}}
+    internal static class CalbevanApi{public static string ShortTime(long unix){return DateTimeOffset.FromUnixTimeSeconds(unix).LocalDateTime.ToString("dd.MM.yy HH:mm");}}
 }

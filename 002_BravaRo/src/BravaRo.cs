@@ -163,4 +163,42 @@ sealed class DesktopNav:Button{
   // The 26 px icon sits at x 21, centred vertically, and the text starts at x 60 so it clears the
   // icon.
   DesktopArt.Icon(g,Glyph,new RectangleF(21,Height/2-13,26,26),color);TextRenderer.DrawText(g,Text,Font,new Rectangle(60,0,Width-64,Height),color,TextFormatFlags.VerticalCenter|TextFormatFlags.NoPrefix|TextFormatFlags.WordBreak);}}
+/// <summary>
+/// The round power button of the home page. In AccessMode it is a wide bar showing its Text
+/// (sign in, or choose a tariff when NeedsSubscription); otherwise a ring that turns lime once the
+/// link is Connected and dims while Working.
+/// </summary>
+sealed class PowerButton:Button{public bool AccessMode,Connected,NeedsSubscription,Working;
+ public PowerButton(){SetStyle(ControlStyles.UserPaint|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer|ControlStyles.ResizeRedraw,true);FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=0;Cursor=Cursors.Hand;}
+ protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.Clear(Parent==null?BackColor:Parent.BackColor);g.SmoothingMode=SmoothingMode.AntiAlias;var lime=Color.FromArgb(196,248,120);
+  if(AccessMode){using(var path=DesktopArt.Rounded(new RectangleF(1,1,Width-3,Height-3),Height/2f))using(var brush=new SolidBrush(!Enabled?Color.FromArgb(38,48,41):NeedsSubscription?Color.FromArgb(255,214,102):lime))g.FillPath(brush,path);
+   TextRenderer.DrawText(g,Text,Font,ClientRectangle,Color.FromArgb(16,21,18),TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix);return;}
+  float size=Math.Min(Width,Height)-8;var ring=new RectangleF((Width-size)/2,(Height-size)/2,size,size);var color=!Enabled||Working?Color.FromArgb(128,145,134):Connected?lime:Color.FromArgb(242,246,236);
+  using(var brush=new SolidBrush(Connected?Color.FromArgb(36,58,33):Color.FromArgb(25,36,29)))g.FillEllipse(brush,ring);
+  using(var pen=new Pen(color,Math.Max(2,size/30))){g.DrawEllipse(pen,ring);pen.Width=Math.Max(3,size/14);pen.StartCap=pen.EndCap=LineCap.Round;var icon=RectangleF.Inflate(ring,-size*.3f,-size*.3f);g.DrawArc(pen,icon,-60,300);g.DrawLine(pen,ring.X+size/2,icon.Y-size*.06f,ring.X+size/2,icon.Y+icon.Height*.45f);}}}
+/// <summary>
+/// An on/off switch drawn after its Text; it works as the CheckBox it is.
+/// </summary>
+sealed class RecoverySwitch:CheckBox{public RecoverySwitch(){SetStyle(ControlStyles.UserPaint|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer|ControlStyles.ResizeRedraw,true);Cursor=Cursors.Hand;}
+ protected override void OnCheckedChanged(EventArgs e){Invalidate();base.OnCheckedChanged(e);}
+ protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.Clear(Parent==null?BackColor:Parent.BackColor);g.SmoothingMode=SmoothingMode.AntiAlias;float h=Math.Min(28,Height-4),w=h*1.8f;var track=new RectangleF(Width-w-2,(Height-h)/2,w,h);
+  using(var path=DesktopArt.Rounded(track,h/2))using(var brush=new SolidBrush(Checked?Color.FromArgb(196,248,120):Color.FromArgb(57,74,64)))g.FillPath(brush,path);
+  using(var knob=new SolidBrush(Checked?Color.FromArgb(16,21,18):Color.FromArgb(186,198,183)))g.FillEllipse(knob,Checked?track.Right-h+3:track.X+3,track.Y+3,h-6,h-6);
+  TextRenderer.DrawText(g,Text,Font,new Rectangle(0,0,Math.Max(0,(int)track.X-8),Height),ForeColor,TextFormatFlags.VerticalCenter|TextFormatFlags.NoPrefix|TextFormatFlags.EndEllipsis);}}
+/// <summary>
+/// The messages button: an envelope, with a lime mark while an update waits.
+/// </summary>
+sealed class InboxButton:Button{public bool HasUpdate;
+ public InboxButton(){SetStyle(ControlStyles.UserPaint|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=0;Cursor=Cursors.Hand;}
+ protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.Clear(Parent==null?BackColor:Parent.BackColor);g.SmoothingMode=SmoothingMode.AntiAlias;var r=new RectangleF(Width/2f-13,Height/2f-9,26,18);
+  using(var pen=new Pen(Focused?Color.FromArgb(196,248,120):Color.FromArgb(186,198,183),2)){g.DrawRectangle(pen,r.X,r.Y,r.Width,r.Height);g.DrawLines(pen,new[]{new PointF(r.X,r.Y),new PointF(r.X+r.Width/2,r.Y+r.Height*.6f),new PointF(r.Right,r.Y)});}
+  if(HasUpdate)using(var mark=new SolidBrush(Color.FromArgb(196,248,120)))g.FillEllipse(mark,r.Right-5,r.Y-7,11,11);}}
+/// <summary>
+/// The country button; the Netherlands is the only server.
+/// </summary>
+sealed class CountryButton:Button{public CountryButton(){SetStyle(ControlStyles.UserPaint|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer|ControlStyles.ResizeRedraw,true);FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=0;Cursor=Cursors.Hand;Text="Нидерланды";AccessibleName="Страна: Нидерланды";}
+ protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.Clear(Parent==null?BackColor:Parent.BackColor);g.SmoothingMode=SmoothingMode.AntiAlias;
+  using(var path=DesktopArt.Rounded(new RectangleF(1,1,Width-3,Height-3),Height/2f))using(var brush=new SolidBrush(Color.FromArgb(25,36,29)))using(var pen=new Pen(Focused?Color.FromArgb(196,248,120):Color.FromArgb(57,74,64))){g.FillPath(brush,path);g.DrawPath(pen,path);}
+  int top=Height/2-9;var stripes=new[]{Color.FromArgb(174,28,40),Color.White,Color.FromArgb(33,70,139)};for(int i=0;i<3;i++)using(var brush=new SolidBrush(stripes[i]))g.FillRectangle(brush,20,top+i*6,27,6);
+  TextRenderer.DrawText(g,Text,Font,new Rectangle(58,0,Width-70,Height),Color.FromArgb(242,246,236),TextFormatFlags.VerticalCenter|TextFormatFlags.NoPrefix|TextFormatFlags.EndEllipsis);}}
 }

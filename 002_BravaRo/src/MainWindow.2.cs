@@ -17,12 +17,15 @@ namespace BravaRo {
   Color lime = Color.FromArgb(196, 248, 120);
   RecoveryPolicy recovery = new RecoveryPolicy();
   List<Control> connectionControls = new List<Control>();
+  /// <summary>
+  /// A Windows Forms timer raises Tick on the UI thread, so its handlers may touch controls
+  /// directly.
+  /// </summary>
   Timer timer = new Timer { Interval = 5000 };
   string deviceAccount = "";
   List<Dictionary<string, object>> deviceRows = new List<Dictionary<string, object>>();
   Font accessFont = new Font("Segoe UI Semibold", 17);
   List<DesktopNav> navigation = new List<DesktopNav>();
-  bool networkDirty = true;
   string physicalFingerprint = "";
   List<string> allSites = new List<string>();
   HashSet<string> enabledSites = new HashSet<string>();
@@ -81,7 +84,7 @@ namespace BravaRo {
    AddLabel(set, "Проверка связи", 17, ForeColor, 44);
    var connectionTests = new FlowLayoutPanel { Width = 470, Height = 54 };
    set.Controls.Add(connectionTests);
-   serverRefresh = Button(connectionTests, "Проверить сервер", 220, InspectServer);
+   serverRefresh = Button(connectionTests, "Проверить сервер", 220, ReloadServer);
    speed = Button(connectionTests, "Проверить скорость", 225, MeasureSpeed);
    speedResult = AddLabel(set, "Подключи VPN, затем нажми «Проверить скорость».", 10, muted, 55); speedResult.AccessibleName = "Скорость скачивания через VPN";AddLabel(set, "При закрытии приложения VPN отключается.", 10, muted, 30);
    // Everything already on the VPN page except the login group is collected here, so only controls
@@ -96,15 +99,14 @@ namespace BravaRo {
    diagnosticResult = AddLabel(set, "Проверим сеть, подписку, сервер и доступ через VPN.", 10, muted, 180);
    // subscription
    AddLabel(plan, "Моя подписка", 21, ForeColor, 48);
-   // Refresh loads locations first, then reads the status text, so the displayed subscription
-   // reflects that latest call.
-   account = AddLabel(plan, "", 11, ForeColor, 54);subscription = AddLabel(plan, "", 12, muted, 70);var subscriptionButtons = new FlowLayoutPanel { Width = 470, Height = 54 }; plan.Controls.Add(subscriptionButtons);  refresh = Button(subscriptionButtons, "Обновить подписку", 220, async () => { savedRequested = dev["requested"]; locations = await api.Locations(); subscription.Text = api.Status();});Button(subscriptionButtons, "Продлить текущий тариф", 225, () => RenewCurrent());
+   // Refresh reloads the account through "me", then the device list.
+   account = AddLabel(plan, "", 11, ForeColor, 54);subscription = AddLabel(plan, "", 12, muted, 70);var subscriptionButtons = new FlowLayoutPanel { Width = 470, Height = 54 }; plan.Controls.Add(subscriptionButtons);  refresh = Button(subscriptionButtons, "Обновить подписку", 220, RefreshSubscription);Button(subscriptionButtons, "Продлить текущий тариф", 225, () => RenewCurrent());
    AddLabel(plan, "Телефон и компьютер", 16, ForeColor, 40);AddLabel(plan, "Компьютер занимает одно место в тарифе. Для телефона и компьютера выбери два устройства. Войди на обоих с одной почтой.", 11, muted, 85);Button(plan, "Добавить устройство — тарифы", 470, () => Open("https://www.service.example/#plans"));
    InitDevices(plan);
    // Logout order matters: the server session ends first while the Api still holds it, then the
    // tunnel stops, then the local profile and update files are deleted and a fresh Api replaces
    // the old one. Failures in logout or stop are swallowed so the local sign-out always finishes.
-   logout = Button(plan, "Выйти из аккаунта", 470, async () => {savedRequested = dev["requested"];try{if(api.ValidSession())await api.Logout();}catch{}try{tunnel.Stop();}catch{}File.Delete(Path.Combine(Data.Folder,"profile.bin"));File.Delete(Path.Combine(Data.Folder,"encrypted-profile.bin"));File.Delete(Path.Combine(Data.Folder,"updates.bin"));ActiveSite="";locations=null;api=new Api();email.Clear();password.Clear();password.UseSystemPasswordChar=true;showPassword.Checked=false;subscription.Text="Войди в аккаунт, чтобы получить подписку.";account.Text="";subscriptionSummary.Text="Подписка не загружена";speedResult.Text="Подключи VPN, затем нажми «Проверить скорость».";diagnosticResult.Text="Выполните вход, чтобы проверить связь с аккаунтом.";login.Enabled=register.Enabled=true;status.Text="Вы вышли из аккаунта. Для подключения снова выполните вход или регистрацию.";UpdateView();});
+   logout = Button(plan, "Выйти из аккаунта", 470, () => {try{if(api.ValidSession())api.Logout();}catch{}try{tunnel.Stop();}catch{}File.Delete(Path.Combine(Data.Folder,"profile.bin"));File.Delete(Path.Combine(Data.Folder,"encrypted-profile.bin"));File.Delete(Path.Combine(Data.Folder,"updates.bin"));api=new Api();email.Clear();password.Clear();password.UseSystemPasswordChar=true;showPassword.Checked=false;subscription.Text="Войди в аккаунт, чтобы получить подписку.";account.Text="";subscriptionSummary.Text="Подписка не загружена";speedResult.Text="Подключи VPN, затем нажми «Проверить скорость».";diagnosticResult.Text="Выполните вход, чтобы проверить связь с аккаунтом.";login.Enabled=register.Enabled=true;status.Text="Вы вышли из аккаунта. Для подключения снова выполните вход или регистрацию.";UpdateView();});
    // Settings
    alerts = new CheckBox { Text = "Уведомлять о потере связи VPN", Width = 470, Height = 48,
     ForeColor = ForeColor, Checked = Data.Text(Data.Load("alerts.bin"), "enabled") != "off" }; set.Controls.Add(alerts);
@@ -153,25 +155,13 @@ namespace BravaRo {
    // Address changes are handled by NetworkChanged, which may be raised off the UI thread.
    NetworkChange.NetworkAddressChanged += NetworkChanged;
    AcceptButton = login;
-   // Each tick, every 5 seconds, runs four stages in order: poll for a newer release, install if
-   // the daily window passed or the release's availableAt time arrived, check the network, then
-   // run the health check. The first two are in separate try blocks, so a failed poll still lets
-   // the install check, network check and health check run. The daily rule compares against the
-   // last attempt: an attempt stored 25 hours ago gives 25 >= 24 and installs on this tick.
-   timer.Tick += async (s,e)=>{try{var up=await api.CheckApp(AppUpdates.Current,AppUpdates.Sha256);if(up!=null){release=up;PaintUpdate();}}catch{}try{bool scheduled=dailyUpdates.Checked&&(DateTime.UtcNow-Data.FiveMinutes(updateAttempt)).TotalHours>=24;if(scheduled||(release!=null&&DateTime.UtcNow>=Data.FiveMinutes(Data.Number(release,"availableAt"))))await InstallUpdate();else PaintUpdate();}catch(Exception ex){PaintUpdate();status.Text="Не удалось проверить обновление "+Local.Number(11,24)+". "+AppUpdates.UserMessage(ex);}CheckNetworkSnapshot();await Healthcheck();};
+   // Each tick, every 5 seconds, runs Background: the daily update check, then the health check.
+   timer.Tick += PollTick;
    FormClosing += OnClose;
    InitDesktop();
-   // Startup runs only when not in preview. It first tries to restore a saved session, then
-   // connects automatically if a valid session exists and the tunnel is down. Restore errors are
-   // ignored so the auto-connect check still runs.
-   if(!preview)Shown+=async(s,e)=>{try{if (!api.ValidSession() && await api.Restore())status.Text = "Сессия восстановлена";}catch{}
-    if (api.ValidSession() && !tunnel.Connected) {
-     // Status messages are logged as journal events named "status_" plus the message with dots
-     // removed and spaces turned to underscores. A null message gives just "status_".
-     try { DiagnosticJournal.Event("auto_connect_try"); await VpnController.RequestConnect(api,tunnel,(message,fault)=>DiagnosticJournal.Event(fault?"auto_connect_fault":"status_"+(message??"").Replace(".","").Replace(" ","_"))); }
-     catch (Exception ex) { DiagnosticJournal.Event("auto_connect_fault",ex.GetType().Name+": "+AppUpdates.SafeDetail(ex.Message)); UseAlertSound(); status.Text = "Не удалось автоматически подключить VPN. Нажми «Подключить VPN», чтобы повторить попытку. " + AppUpdates.UserMessage(ex); }
-     UpdateView();
-    } };
+   // Startup runs only when not in preview: Resume stops a leftover tunnel, refreshes the
+   // session, starts the timer, then checks updates and devices.
+   if(!preview)Shown+=Resume;
    UpdateView();
   }
  }

@@ -114,27 +114,6 @@ namespace BravaRo {
             Open("https://www.tunnel-app.example/#download-windows");
         }
 
-        async System.Threading.Tasks.Task CheckUpdates(bool manual) {
-            updateState.Text = "Проверяем обновления…";
-            try {
-                var response = await System.Threading.Tasks.Task.Run(() => AppUpdates.CheckPublished());
-                if (!response.ContainsKey("release")) {
-                    release = null;
-                    PaintUpdate();
-                    updateState.Text = "Установлена актуальная версия " + AppUpdates.CurrentName + ".";
-                    return;
-                }
-                release = Data.Child(response, "release");
-                PaintUpdate();
-                bool hasUpdate = AppUpdates.Newer(release);
-                updateState.Text = hasUpdate ? "Доступна версия " + Data.Text(release, "version_name") + ". Нажми «Открыть на сайте»." : "Установлена актуальная версия " + AppUpdates.CurrentName + ".";
-                if (manual) MessageBox.Show(updateState.Text, "Обновление", MessageBoxButtons.OK, hasUpdate ? MessageBoxIcon.Information : MessageBoxIcon.Asterisk);
-            } catch (Exception) {
-                if (manual) MessageBox.Show("Не удалось проверить обновления. Попробуйте позже.", "Обновление", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                updateState.Text = "Проверка обновлений не выполнена.";
-            }
-        }
-
         void SaveExceptions() {
             if (busy) return;
             try {
@@ -178,53 +157,6 @@ namespace BravaRo {
             finally { busy = false; UpdateView(); }
         }
 
-        async System.Threading.Tasks.Task MeasureSpeed() {
-            string id = Data.Text(Data.Child(api.Session, "server"), "id");
-            if (id == "") { status.Text = "Сначала выбери сервер в списке."; return; }
-            busy = true; speedResult.Text = "Проверяем VPN..."; UpdateView();
-            try {
-                CalbevanApi.EndpointParts endpoint = CalbevanApi.ParseEndpoint(Data.Text(Data.Child(api.Session, "endpoint"), "endpoint"));
-                int ping = await System.Threading.Tasks.Task.Run(() => Network.Tcp(endpoint.Host, endpoint.Port));
-                speedResult.Text = "Сначала отвечает туннель…";
-                string address = await System.Threading.Tasks.Task.Run(() => CalbevanApi.HttpsText("api.ipify.org"));
-                speedResult.Text = "Скорость этого компьютера сейчас недоступна для честного измерения. Серверные метрики и задержка ниже проверены через VPN.";
-                speedResult.Text += "\nCPU может быть занят другими пользователями: это состояние сервера, а не вашего компьютера.";
-                LogText.Write("speed-test", "note", ping + " ms", true);
-                status.Text = (address.Length == 0 ? "IP не получен." : "IP через Енот: " + address + ".");
-            } catch (Exception error) { speedResult.Text = "Не удалось проверить скорость."; status.Text = Friendly(error); }
-            finally { busy = false; UpdateView(); }
-        }
-
-        async System.Threading.Tasks.Task Authenticate(bool create) {
-            string value = email.Text.Trim();
-            // The only check is for an "@"; the server validates everything else.
-            if (value.Contains("@") == false) { status.Text = "Укажи действующую почту."; return; }
-            busy = true; status.Text = create ? "Создаю аккаунт..." : "Входим..."; UpdateView();
-            try {
-                var body = new Dictionary<string, string> { { "email", value }, { "password", password.Text } };
-                if (create) body["device_id"] = Data.DeviceId();
-                var data = await System.Threading.Tasks.Task.Run(() => api.Request(create ? "auth/register" : "auth/login", body, false));
-                // The password is cleared only after a successful request. On failure it stays so
-                // the user can retry.
-                password.Text = "";
-                if (create) {
-                    pages.SelectedIndex = 2;
-                    status.Text = "Аккаунт создан. Оплати тариф: без подписки VPN не откроется.";
-                } else {
-                    status.Text = Data.Flag(data, "requires_organization_choice") ? "Этот адрес подключён к нескольким профилям. Владельца найдёте в «Организациях», админа — во вкладке «Админ»." : "Добро пришёл в Енот.";
-                    pages.SelectedIndex = Data.Flag(data, "requires_organization_choice") ? 2 : 0;
-                }
-            } catch (Exception error) { status.Text = Friendly(error); }
-            finally { busy = false; UpdateView(); }
-        }
-
-        async System.Threading.Tasks.Task Perform(System.Action work, string success) {
-            busy = true; UpdateView();
-            try { await System.Threading.Tasks.Task.Run(work); status.Text = success; }
-            catch (Exception error) { status.Text = Friendly(error); }
-            finally { busy = false; UpdateView(); }
-        }
-
         static string Friendly(Exception e) {
             if (e is UnauthorizedAccessException) return "Нет прав на запуск VPN. Запусти Енота от имени администратора.";
             if (e is System.Net.WebException) return "Проверь интернет и повтори.";
@@ -236,105 +168,6 @@ namespace BravaRo {
         }
 
         private void NetworkChanged(object sender, EventArgs e) { networkDirty = true; }
-
-        async System.Threading.Tasks.Task Toggle() {
-            // This branch stops the tunnel when it is running or only wanted. Clearing wanted and
-            // cancelling the health check first keeps the next Poll from treating the stop as a
-            // lost connection and reconnecting.
-            if (tunnel.Running || wanted) {
-                wanted = false;
-                CancelHealth();
-                recovery.Reset();
-                await Perform(() => { DiagnosticJournal.Event("disconnect_requested"); tunnel.Stop(); }, "VPN выключен.");
-            } else if (api.ValidSession()) {
-                busy = true; recovering = false; status.Text = "Подключаем безопасно..."; UpdateView();
-                try {
-                    string accessError = CalbevanApi.AccessError(api.Session, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-                    if (accessError.Length > 0) throw new Exception(accessError);
-                    var data = await api.GetRoom();
-                    // Only InvalidOperationException from Start gets a single retry with a freshly
-                    // fetched room config. Any other failure, or a second failure, drops to the
-                    // outer catch and leaves wanted false.
-                    try {
-                        tunnel.Start(Data.Text(Data.Child(data, "config"), "client"));
-                    } catch (InvalidOperationException) {
-                        DiagnosticJournal.Event("connection_lost", "trigger", "action_retry");
-                        recovering = true; status.Text = "Соединение прервалось. Пробуем сменить сервер один раз."; UpdateView();
-                        data = await api.GetRoom();
-                        tunnel.Start(Data.Text(Data.Child(data, "config"), "client"));
-                        status.Text = "Соединение восстановлено.";
-                        DiagnosticJournal.Event("connection_restored");
-                    }
-                    // wanted is set only after Start succeeds, so a failed connect never makes
-                    // Poll start recovery.
-                    wanted = true; status.Text = "VPN подключён."; PaintDesktopState();
-                    VpnNotice("Енот VPN", "VPN подключён.");
-                } catch (Exception error) { status.Text = Friendly(error); DiagnosticJournal.Event("connection_failed"); }
-                finally { busy = recovering = false; UpdateView(); }
-            }
-        }
-
-        async System.Threading.Tasks.Task Poll() {
-            bool signed = api.ValidSession(), running = tunnel.Running;
-            account.Text = signed ? "Аккаунт: " + Data.Text(Data.Child(api.Session, "user"), "email") : "Войдите или создайте аккаунт";
-            if (!signed) { subscription.Text = "Для подключения нужна активная подписка."; speedResult.Text = "Войдите, чтобы проверить VPN."; }
-            UpdateView();
-            if (!signed) return;
-            try {
-                // Recovery runs only when the user wants a connection but the tunnel is not
-                // running. A network change alone just refreshes the room through GetRoom and
-                // shows a notice.
-                bool connectionLost = wanted && !running;
-                string eventType = networkDirty ? "network_changed" : connectionLost ? "connection_lost" : null;
-                // When neither a network change nor a lost connection is seen, nothing is
-                // requested from the server on this tick.
-                if (eventType == null) return;
-                Dictionary<string, object> data = await api.GetRoom();
-                // The flag is cleared only after GetRoom succeeds, so a failed request leaves it
-                // set and the next tick tries again.
-                if (networkDirty) networkDirty = false;
-                subscription.Text = "Подключение безопасно продолжено. Повторный код устройства не нужен."; DiagnosticJournal.Event(eventType);
-                if (connectionLost) {
-                    status.Text = "Связь была потеряна. Проверяем состояние VPN.";
-                    recovering = true; busy = true; UpdateView();
-                    try {
-                        NetworkAssessment health = await System.Threading.Tasks.Task.Run(() => NetworkDiagnostics.Check());
-                        // recovery.Observe tracks repeated losses and decides among switching,
-                        // waiting, or restarting with the config already fetched above.
-                        RecoveryDecision action = recovery.Observe(health.OutsideReachable);
-                        if (action == RecoveryDecision.Switch) {
-                            // For Switch, wanted is cleared before stopping the tunnel, so later
-                            // ticks do not keep reconnecting to the same server.
-                            wanted = false; DiagnosticJournal.Event("connection_lost", "trigger", "recovery_switch");
-                            await Perform(() => tunnel.Stop(), "");
-                            status.Text = "Связь потеряна несколько раз. Выбери другой сервер.";
-                            ShowDesktopPage(0); UpdateView(); return;
-                        }
-                        if (action == RecoveryDecision.Wait) {
-                            status.Text = "Связь потеряна. Ждём восстановления сети, сервер пока не меняем.";
-                            DiagnosticJournal.Event("connection_lost", "trigger", "recovery_wait"); return;
-                        }
-                        tunnel.Start(Data.Text(Data.Child(data, "config"), "client"));
-                        status.Text = "Соединение восстановлено."; DiagnosticJournal.Event("connection_restored");
-                    } catch (Exception) {
-                        DiagnosticJournal.Event("connection_lost", "trigger", "recovery_failed");
-                        status.Text = "Не получается восстановить VPN. Нажми «Отключить VPN», затем попробуй подключить снова. Если не поможет — «Проверить соединение».";
-                    } finally { recovering = false; busy = false; if (wanted && tunnel.Running) recovery.Reset(); UpdateView(); }
-                } else {
-                    VpnNotice("Енот VPN", "Связь с VPN-сервером восстановлена.");
-                    recovery.Reset();
-                }
-            } catch (Exception error) { status.Text = Friendly(error); }
-        }
-
-        async System.Threading.Tasks.Task Diagnose() {
-            busy = true; status.Text = "Проверяем интернет и VPN..."; speedResult.Text = ""; UpdateView();
-            try {
-                NetworkAssessment assessment = await System.Threading.Tasks.Task.Run(() => NetworkDiagnostics.Check());
-                speedResult.Text = assessment.Recommendation + "\r\n\r\n" + assessment.Details;
-                status.Text = assessment.Story;
-            } finally { busy = false; UpdateView(); }
-        }
 
         void VpnNotice(string title, string message) {
             if (alerts.Checked && alertIcon != null) alertIcon.ShowBalloonTip(7000, title, message, ToolTipIcon.Info);
@@ -475,7 +308,7 @@ namespace BravaRo {
             renameDevice = Button(parent, "Переименовать выбранное устройство", 470, () => RenameDevice(), false);
             removeDevice = Button(parent, "Отключить выбранное устройство", 470, () => RemoveDevice(), false);
             AddLabel(parent, "Список показывает занятые места и заблокированные устройства. Отозванный доступ можно вернуть кнопкой «Восстановить доступ». Повторный вход не снимает блокировку.", 10, muted, 95);
-            pages.SelectedIndexChanged += async (s, e) => { if (pages.SelectedIndex == 2) await RefreshDevices(); };
+            pages.SelectedIndexChanged += async (s, e) => { if (pages.SelectedIndex == 1) await RefreshDevices(); };
         }
 
         async System.Threading.Tasks.Task RefreshDevices() {

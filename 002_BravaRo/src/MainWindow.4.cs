@@ -70,7 +70,7 @@ namespace BravaRo
             // The original connect button is taken out of its group and disposed before the
             // PowerButton replaces it. Later code casts connect to PowerButton.
             connectionControls.Remove(connect); connect.Dispose();
-            connect = new PowerButton(); connect.Click += async delegate { await ConnectFromCalbevan(); };
+            connect = new PowerButton(); connect.Click += Button_Click;
             home.Controls.Add(connect);
             powerCaption = DesktopLabel(home, "Включить VPN", 20, lime);
             powerCaption.TextAlign = ContentAlignment.MiddleCenter;
@@ -346,7 +346,7 @@ namespace BravaRo
             inboxClose.AccessibleName = "Закрыть сообщения"; inboxClose.SetBounds(322, 12, 30, 30);
             inboxHeading = DesktopLabel(inboxPanel, "", 15, ForeColor); inboxHeading.SetBounds(22, 62, 320, 29);
             inboxBody = DesktopLabel(inboxPanel, "", 11, muted); inboxBody.SetBounds(22, 98, 320, 50);
-            inboxAction = Button(inboxPanel, "Скачать обновление", 318, async delegate { await InstallationUpdate(); }, true);
+            inboxAction = Button(inboxPanel, "Скачать обновление", 318, async delegate { await NextUpdateStep(); }, true);
             inboxAction.SetBounds(22, 163, 318, 44);
             // The inbox is repainted before it is shown, so its text reflects the current release
             // and busy state.
@@ -380,17 +380,6 @@ namespace BravaRo
             healthGeneration++;
             var source = healthCancellation; if (source != null) source.Cancel(); healthCancellation = null;
             internetConfirmed = false; lastInternetCheck = 0;
-        }
-        async Task EndAccess(string message)
-        {
-            // Nothing is torn down while quitting, since shutdown handles that itself.
-            if (quitting) return;
-            busy = false; loginBusy = false; wanted = false; recovering = false; ResumeEvents();
-            // The tunnel is stopped before the helper and before the profile is saved, so the
-            // saved state reflects the disconnected session.
-            if (tunnel.Running) await tunnel.StopAsync(true); await StopHelperProcess(); HelperOnly(false); SaveProfile();
-            CancelHealth(); access.Revoke(message); ApplyConnection(false);
-            status.Text = message; PaintDesktopState();
         }
     }
 }

@@ -200,7 +200,7 @@ namespace BravaRo {
         void SaveStartupClick () { SaveStartup(); }
         static void ContactSupport () { Open("mailto:support@vpn-service.example"); }
         void SaveExceptionsClick () { SaveExceptions(); }
-        async void PollTick (object s, EventArgs e) { await Poll(); }
+        async void PollTick (object s, EventArgs e) { await Background(); }
         async void Resume (object s, EventArgs e) {
             // The tunnel is stopped first, before polling starts again.
             await Perform(StopAndRefresh, "Готов к подключению.");

@@ -87,7 +87,7 @@ internal sealed partial class MainWindow : Form
         if (text != null) serverInfo.Text = text;
     }
 
-    async Task SpeedTest()
+    async Task MeasureSpeed()
     {
         if (busy) return;
         if (!tunnel.Running)
@@ -142,7 +142,7 @@ internal sealed partial class MainWindow : Form
         finally { busy = false; UpdateView(); }
     }
 
-    async Task ToggleVpn()
+    async Task Toggle()
     {
         // During recovery only the desire to connect is withdrawn; the recovery loop is expected
         // to see wanted as false and stop on its own.
@@ -166,7 +166,7 @@ internal sealed partial class MainWindow : Form
         }
         DiagnosticJournal.Event("connect_request");
         retryAt = 0; lastInternetCheck = 0; internetConfirmed = false; failedChecks = 0; alertIncident = false; alertStarted = Data.Now;
-        await Perform(delegate { recovery.Reset(); wanted = true; tunnel.Start(preferredRegionId); recovery.RecordAttempt(); }, "VPN запущен. Проверяем доступ в интернет…");
+        await Perform(delegate { recovery.Reset(); StartTunnel(); recovery.RecordAttempt(); }, "VPN запущен. Проверяем доступ в интернет…");
     }
 }
 }

@@ -18,7 +18,7 @@ internal sealed partial class MainWindow:Form{
         // a shutdown is in progress, or when no tunnel is wanted.
         if(busy||closing||pollRunning||!wanted)return;
         if(vpnExpiry<=Data.Now||!api.ValidSession()){await EndAccess("Доступ закончился. Обнови подписку.");return;}
-        if(!accessChecking&&Data.Now-lastAccessCheck>=30){lastAccessCheck=Data.Now;CheckAccessBackground();}
+        if(!accessChecking&&Data.Now-lastAccessCheck>=30){lastAccessCheck=Data.Now;CheckAccess();}
         long now=LinkClock.Now;
         string fingerprint=LinkHealth.PhysicalFingerprint(tunnel.Name);
         if(networkDirty||fingerprint!=physicalFingerprint){
@@ -61,7 +61,7 @@ internal sealed partial class MainWindow:Form{
         if(now-lastInternetCheck<(internetConfirmed?30:6))return;
         pollRunning=true;var cancel=new CancellationTokenSource();healthCancellation=cancel;int probeGeneration=healthGeneration;
         try{
-            LinkState state=await Task.Run(()=>LinkHealth.TunnelState(tunnel.Name,cancel.Token));
+            LinkState state=await Task.Run(()=>LinkHealth.Check(tunnel,cancel.Token));
             // The result is ignored if the window is closing, another operation started, the
             // generation moved on or this probe was cancelled.
             if(!LinkHealth.Accept(wanted,closing,busy,probeGeneration,healthGeneration,cancel.IsCancellationRequested))return;
@@ -85,7 +85,7 @@ internal sealed partial class MainWindow:Form{
             cancel.Dispose();pollRunning=false;if(!closing)UpdateView();
         }
     }
-    private async Task RunDiagnostic(){
+    private async Task Diagnose(){
         DiagnosticJournal.Event("diagnostic_check");
         string result="";await Perform(delegate{
             var lines=new List<string>();
@@ -112,7 +112,7 @@ internal sealed partial class MainWindow:Form{
         if(Data.TestMode||pages.SelectedIndex!=1||!api.ValidSession()||busy)return;
         await RefreshDevices();
     }
-    private async Task RefreshDevices(){
+    private async Task ReloadDevices(){
         if(busy||!api.ValidSession())return;
         busy=true;UpdateView();
         try{
@@ -139,7 +139,7 @@ internal sealed partial class MainWindow:Form{
         }catch(Exception error){deviceRows.Clear();deviceList.Items.Clear();deviceUsage.Text="Список не обновлён. "+Friendly(error);
         }finally{busy=false;UpdateView();}
     }
-    private async Task RenameDevice(){
+    private async Task RenameSelectedDevice(){
         if(busy)return;
         Dictionary<string,object> row=SelectedDevice();
         if(row==null){status.Text="Выбери устройство в списке.";return;}
@@ -169,7 +169,7 @@ internal sealed partial class MainWindow:Form{
             // not try to reconnect.
             if(id==Data.DeviceId()){wanted=false;recovery.Reset();tunnel.Stop();}
         },"");
-        if(self){AppSettings.Connected=false;AppSettings.Save();status.Text="Отозван доступ этого устройства. Войди снова, если нужно продолжить.";
+        if(self){status.Text="Отозван доступ этого устройства. Войди снова, если нужно продолжить.";
         }else{status.Text="Выбранное устройство отключено и удалено.";}
         await RefreshDevices();
     }

@@ -8,7 +8,6 @@ using System.Web.Script.Serialization;
 
 namespace BravaRo {
   internal sealed partial class MainWindow:Form {
-    readonly Api api; readonly Tunnel tunnel; readonly Color bg,muted,lime;
     Label account,subscription,status,serverInfo,speedResult,subscriptionSummary;
     ComboBox serverChoice;
     Button serverRefresh,speed,login,register,connect,refresh,logout;
@@ -24,7 +23,6 @@ namespace BravaRo {
     volatile bool wanted; bool recovering;
     string recoveryConfig;
     List<System.Net.IPAddress> recoveryExcluded;
-    readonly RecoveryPolicy recovery;
     CheckBox autoRecover;
     Button diagnose;
     Label diagnosticResult;
@@ -43,19 +41,11 @@ namespace BravaRo {
     bool updateBusy;
     Dictionary<string,object> release;
     long updateAttempt;
-    readonly List<Control> connectionControls;
     bool busy,closing;
     long vpnExpiry;
-    /// <summary>
-    /// A Windows Forms timer raises Tick on the UI thread, so its handlers may touch controls
-    /// directly.
-    /// </summary>
-    readonly System.Windows.Forms.Timer timer;
     Label deviceUsage;
     ListBox deviceList;
     Button renameDevice,removeDevice,refreshDevices;
-    string deviceAccount;
-    List<Dictionary<string,object>> deviceRows;
 
     Panel desktop,sidebar,home,content;
     FlowLayoutPanel accountPage,devicesPage,desktopHelp;
@@ -66,9 +56,7 @@ namespace BravaRo {
     RecoverySwitch recoverySwitch;
     Button country;
     Image normalMascot,ticketMascot;
-    readonly Font accessFont;
     Button minimize,maximize,closeWindow;
-    List<DesktopNav> navigation;
     int desktopPage;
     bool previewConnected;
     bool shellLayout;
@@ -83,7 +71,6 @@ namespace BravaRo {
     /// </summary>
     volatile bool networkDirty;
     int healthGeneration;
-    string physicalFingerprint;
     long retryAt,lastAccessCheck;
     /// <summary>
     /// A CancellationTokenSource cannot be reset once cancelled, so a new one is needed for each
@@ -95,8 +82,6 @@ namespace BravaRo {
     Label exclusionsHelp,exclusionsNotice;
     Button exclusionsHelpButton;
     TextBox siteInput;
-    List<string> allSites;
-    HashSet<string> enabledSites;
     bool exclusionsExpanded;
 
     [DllImport("user32.dll",EntryPoint="ReleaseCapture")] static extern bool ReleaseCapture();

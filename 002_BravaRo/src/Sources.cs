@@ -79,6 +79,7 @@ namespace BravaRo {
     }
 
     sealed partial class MainWindow : Form {
+        static string UrlPart(string value) { return Uri.EscapeDataString(value); }
         private async Task UseVpnCode() {
             if (busy) return; Dictionary<string, object> row = SelectedDevice();
             if (row == null) { status.Text = "Выбери устройство в списке."; return; }
@@ -151,7 +152,7 @@ namespace BravaRo {
                 await EndAccess("Войди в аккаунт Енота снова.");
             }
         }
-        private async Task Recover() {
+        private async Task RecoverTunnel() {
             if (busy || closing || !wanted || recoveryConfig == null) return;
             // Recovery is refused once the VPN access period or the session has expired, and
             // access is ended instead of restarting the tunnel.
@@ -161,15 +162,7 @@ namespace BravaRo {
             CancelHealth();
             recovering = true; busy = true; DiagnosticJournal.Event("recovery_start"); status.Text = "Восстанавливаем подключение…"; UpdateView();
             try {
-                await Task.Run(delegate() {
-                    // The tunnel is stopped before being recreated, so Create always starts from a
-                    // stopped state.
-                    tunnel.Stop();
-                    tunnel.Create(engineConfig);
-                    tunnel.Start();
-                    SoftEtherRuntime.WarmUp();
-                    tunnel.WaitReady();
-                });
+                await Task.Run(RestartTunnel);
                 // The next retry is scheduled even on success, and the internet check timestamp is
                 // reset so connectivity is verified again right away.
                 retryAt = LinkClock.Now + recovery.FailedDelay(); lastInternetCheck = 0;
@@ -188,7 +181,7 @@ namespace BravaRo {
             // Clearing wanted and recoveryConfig first stops CheckAccess and Recover from
             // restarting the tunnel while it is being shut down.
             wanted = false; CancelHealth(); recovery.Reset(); recoveryConfig = null;
-            await Perform(new Action(delegate() { tunnel.Stop(); SoftEtherRuntime.Stop(); }), message);
+            await Perform(new Action(delegate() { tunnel.Stop(); }), message);
         }
         private async Task NextUpdateStep() {
             // The update is opened only after the release passes validation; otherwise a fresh
