@@ -184,7 +184,7 @@ sealed class RecoverySwitch:CheckBox{public RecoverySwitch(){SetStyle(ControlSty
  protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.Clear(Parent==null?BackColor:Parent.BackColor);g.SmoothingMode=SmoothingMode.AntiAlias;float h=Math.Min(28,Height-4),w=h*1.8f;var track=new RectangleF(Width-w-2,(Height-h)/2,w,h);
   using(var path=DesktopArt.Rounded(track,h/2))using(var brush=new SolidBrush(Checked?Color.FromArgb(196,248,120):Color.FromArgb(57,74,64)))g.FillPath(brush,path);
   using(var knob=new SolidBrush(Checked?Color.FromArgb(16,21,18):Color.FromArgb(186,198,183)))g.FillEllipse(knob,Checked?track.Right-h+3:track.X+3,track.Y+3,h-6,h-6);
-  TextRenderer.DrawText(g,Text,Font,new Rectangle(0,0,Math.Max(0,(int)track.X-8),Height),ForeColor,TextFormatFlags.VerticalCenter|TextFormatFlags.NoPrefix|TextFormatFlags.EndEllipsis);}}
+  TextRenderer.DrawText(g,Text,Font,new Rectangle(0,0,Math.Max(0,(int)track.X-8),Height),ForeColor,TextFormatFlags.VerticalCenter|TextFormatFlags.Right|TextFormatFlags.NoPrefix|TextFormatFlags.EndEllipsis);}}
 /// <summary>
 /// The messages button: an envelope, with a lime mark while an update waits.
 /// </summary>

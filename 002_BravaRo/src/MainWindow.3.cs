@@ -195,12 +195,12 @@ namespace BravaRo {
                 // In test mode only, the session is replaced with a signed-in preview that has 23
                 // days and 2 minutes left, then screenshots are taken. The original session is
                 // always restored in finally.
-                api.Session = Data.Json.Deserialize<Dictionary<string, object>>(Data.Json.Serialize(new { token = new string('p', 43), expires_at = Data.Now + 86400L, user = new { id = "preview", email = "example@mail.ru" }, subscription = new { active = true, expires_at = Data.Now + 23L * 86400L + 120L }, plan = new { id = "three", device_limit = 3 } }));
+                api.Session = Data.Json.Deserialize<Dictionary<string, object>>(Data.Json.Serialize(new { token = new string('p', 43), token_expires_at = Data.Now + 86400L, user = new { id = "preview", email = "example@mail.ru" }, subscription = new { active = true, expires_at = Data.Now + 23L * 86400L + 120L }, plan = new { id = "three", device_limit = 3 } }));
                 UpdateView(); Application.DoEvents();
                 string signed = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path));
                 SavePreview(signed + "-signed-in.png");
                 var signedOriginal = api.Session;
-                api.Session = Data.Json.Deserialize<Dictionary<string, object>>(Data.Json.Serialize(new { token = new string('p', 43), expires_at = Data.Now + 86400L, user = new { id = "preview", email = "example@mail.ru" }, subscription = new { active = false, expires_at = 0 }, plan = new { id = "one", device_limit = 1 } }));
+                api.Session = Data.Json.Deserialize<Dictionary<string, object>>(Data.Json.Serialize(new { token = new string('p', 43), token_expires_at = Data.Now + 86400L, user = new { id = "preview", email = "example@mail.ru" }, subscription = new { active = false, expires_at = 0 }, plan = new { id = "one", device_limit = 1 } }));
                 UpdateView(); Application.DoEvents();
                 SavePreview(signed + "-no-subscription.png");
                 api.Session = signedOriginal; UpdateView();
@@ -246,7 +246,7 @@ namespace BravaRo {
             if (!((PowerButton)connect).AccessMode || country.Visible || mascot.Image != ticketMascot) throw new Exception("Logged-out home does not match access design.");
             connect.PerformClick(); Application.DoEvents();
             if (desktopPage != 3 || !loginGroup.Visible || !password.UseSystemPasswordChar || wanted) throw new Exception("Logged-out action did not open masked login directly.");
-            api.Session = Data.Json.Deserialize<Dictionary<string, object>>(Data.Json.Serialize(new { token = new string('p', 43), expires_at = Data.Now + 86400L, user = new { id = "preview" }, subscription = new { active = false, expires_at = 0 } }));
+            api.Session = Data.Json.Deserialize<Dictionary<string, object>>(Data.Json.Serialize(new { token = new string('p', 43), token_expires_at = Data.Now + 86400L, user = new { id = "preview" }, subscription = new { active = false, expires_at = 0 } }));
             UpdateView(); ShowDesktopPage(0);
             if (!NeedsSubscription() || !((PowerButton)connect).NeedsSubscription || ticketMascot == null || mascot.Image != ticketMascot) throw new Exception("No-subscription state not presented correctly.");
             connect.PerformClick(); Application.DoEvents();
