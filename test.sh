@@ -8,4 +8,4 @@ exe=002_BravaRo/bin/Debug/net48/BravaRo.exe
 smoke="$(mktemp -d)/smoke.txt"
 xvfb-run -a mono "$exe" --ui-smoke "$smoke" || { cat "$smoke"; exit 1; }
 cat "$smoke"; echo
-mono "$exe" --test
+xvfb-run -a mono "$exe" --test

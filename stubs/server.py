@@ -3,13 +3,16 @@
 of the service that the program calls), which cannot be had here. HTTPS on 127.0.0.1:443 with the
 certificate that stubs/setup.sh makes; accounts, sessions, devices, subscriptions and the
 published release live in memory and every reply is made from them. It stands in for billing too:
-a subscription is unpaid until a test's own call to POST /stand-in/subscription makes it active.
+a subscription is unpaid until a test's own call to POST /api/v1/stand-in/subscription makes it
+active. The other stand-in/ routes let tests publish a release and get a redirect or an oversized
+reply.
 It also accepts TCP on the VPN server's probe address 203.0.113.10:22, which stubs/setup.sh puts
 on this machine's loopback, so that the server check measures a real connect.
 
 Start: python3 stubs/server.py        Stop: Ctrl+C, or kill its process.
 """
 import base64, hashlib, json, os, re, secrets, socket, ssl, threading, time
+from urllib.parse import parse_qs, urlsplit
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 STATE = os.path.join(os.environ.get("TMPDIR", "/tmp"), "bravaro-stand-in")
@@ -93,7 +96,14 @@ class Handler(BaseHTTPRequestHandler):
         self.handle_route(body if isinstance(body, dict) else {})
 
     def handle_route(self, body):
-        route = self.path.split("?", 1)[0]
+        route, query = urlsplit(self.path).path, parse_qs(urlsplit(self.path).query)
+        if route == "/api/v1/stand-in/reply":
+            if "location" in query:
+                self.send_response(302)
+                self.send_header("Location", query["location"][0])
+                self.send_header("Content-Length", "0")
+                return self.end_headers()
+            return self.reply(200, {"padding": "x" * int(query.get("size", ["0"])[0])})
         try:
             with LOCK:
                 if route == "/api/v1/health":
@@ -111,7 +121,7 @@ class Handler(BaseHTTPRequestHandler):
             self.reply(refused.status, {"error": {"message": refused.message}})
 
     def route(self, route, body):
-        name = route[len("/api/v1/"):] if route.startswith("/api/v1/") else route.lstrip("/")
+        name = route[len("/api/v1/"):] if route.startswith("/api/v1/") else ""
         post = body is not None
         if name in ("login", "register") and post:
             email, password = str(body.get("email", "")).strip().lower(), str(body.get("password", ""))

@@ -71,6 +71,15 @@ namespace BravaRo{
         /// The local session is always cleared, even if the server logout call fails.
         /// </summary>
         public void Logout(){try{if(ValidSession())Request("logout",new{},true);}catch{}finally{Session=Data.Obj(null);Data.Delete("session.bin");}}
+        /// <summary>
+        /// Against the API stand-in: a token it does not know gets 401, and its stand-in/reply route
+        /// answers with a redirect or an oversized body.
+        /// </summary>
+        public static void Tests(Action<bool> check){var stale=new Dictionary<string,object>{{"token",new string('a',43)},{"token_expires_at",Data.Now+3600}};var api=new Api{Background=true,Session=stale};Data.Save("session.bin",stale);
+            check(BravaRo.Tests.Error(()=>api.Request("me"))=="Войди в аккаунт Енота снова."&&api.Session==stale&&Data.Load("session.bin").Count==2);
+            api.Background=false;check(BravaRo.Tests.Error(()=>api.Request("me"))=="Войди в аккаунт Енота снова."&&api.Session.Count==0&&Data.Load("session.bin").Count==0);
+            check(BravaRo.Tests.Error(()=>api.Request("stand-in/reply?size=70000",null,false))=="Ответ сервера слишком большой.");
+            check(BravaRo.Tests.Error(()=>api.Request("stand-in/reply?location=https://elsewhere.example/",null,false))=="Неожиданное перенаправление сервера.");}
     }
     /// <summary>
     /// Thrown for a 401 reply: the server no longer accepts the session token.

@@ -17,4 +17,8 @@ output.AppendLine(k+" = "+v);}
 // Exactly one Interface and one Peer are required; the duplicate-key check alone would not catch a
 // second section header.
 foreach(string required in new[]{"Interface/PrivateKey","Interface/Address","Interface/DNS","Peer/PublicKey","Peer/Endpoint","Peer/AllowedIPs"})if(!seen.Contains(required))throw new Exception("Неполные настройки VPN.");if(iCount!=1||pCount!=1)throw new Exception("Неверное число VPN-серверов.");return output.ToString();}
+public static void Tests(Action<bool> check){string key=Convert.ToBase64String(new byte[32]),good="[Interface]\nPrivateKey = "+key+"\nAddress = 10.8.0.2/32\nDNS = 10.8.0.1\n# note\n[Peer]\nPublicKey = "+key+"\nEndpoint = 203.0.113.10:51820\nAllowedIPs = 0.0.0.0/0\n";
+ check(Validate(good).Contains("AllowedIPs = 0.0.0.0/0, ::/0")&&!Validate(good).Contains("note"));
+ var refused=new[]{new string[]{null,"Неверные настройки VPN."},new[]{good+"Persistent\n","Неверные настройки VPN."},new[]{good.Replace("DNS","PostUp"),"Настройки содержат неподдерживаемую команду."},new[]{good+"Endpoint = 203.0.113.10:51820\n","Настройки содержат неподдерживаемую команду."},new[]{good.Replace("PublicKey = "+key,"PublicKey = "+Convert.ToBase64String(new byte[16])),"Неверный VPN-ключ."},new[]{good.Replace("203.0.113.10:","198.51.100.7:"),"Неверный адрес VPN-сервера."},new[]{good.Replace(":51820",":0"),"Неверный порт VPN."},new[]{good.Replace(":51820",":99999"),"Неверный порт VPN."},new[]{good.Replace("0.0.0.0/0","10.0.0.0/8"),"Неверные маршруты VPN."},new[]{good.Replace("DNS = 10.8.0.1\n",""),"Неполные настройки VPN."},new[]{good+"[Peer]\n","Неверное число VPN-серверов."}};
+ foreach(var item in refused)check(BravaRo.Tests.Error(()=>Validate(item[0]))==item[1]);}
 }}

@@ -43,4 +43,11 @@ public static void Delete(string name){string path=Path.Combine(Folder,name);if(
 /// unreadable file gives the device a new identity.
 /// </summary>
 public static string DeviceId(){Dictionary<string,object> item=Load("device.bin");string id=Text(item,"id");if(!System.Text.RegularExpressions.Regex.IsMatch(id,"^[a-f0-9]{32}$")){id=Guid.NewGuid().ToString("N");Save("device.bin",new{id=id});}return id;}
+/// <summary>
+/// A file that does not decrypt and one that decrypts to something other than a JSON object both
+/// read as empty, and a damaged session reads as signed out.
+/// </summary>
+public static void Tests(Action<bool> check){Directory.CreateDirectory(Folder);File.WriteAllBytes(Path.Combine(Folder,"session.bin"),new byte[]{1,2,3});check(Load("session.bin").Count==0&&!new Api().ValidSession());
+ File.WriteAllBytes(Path.Combine(Folder,"session.bin"),ProtectedData.Protect(Encoding.UTF8.GetBytes("[\"token\""),null,DataProtectionScope.CurrentUser));check(Load("session.bin").Count==0);
+ Save("round.bin",new{value="first"});Save("round.bin",new{value="second"});check(Text(Load("round.bin"),"value")=="second");Delete("session.bin");Delete("round.bin");}
 }}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 namespace BravaRo{
 /// <summary>
@@ -16,4 +17,11 @@ internal sealed class RecoveryPolicy{int failures,attempts;long since;
  public void RecordAttempt(){attempts++;}
  public long FailedDelay(){RecordAttempt();return Math.Min(240L,15L<<Math.Min(attempts-1,4));}
  public bool Observe(long now,bool healthy){if(healthy){Reset();return false;}if(failures++==0)since=now;if(failures<3||now-since<12)return false;failures=0;return true;}
+ public static void Tests(Action<bool> check){var policy=new RecoveryPolicy();
+  check(!policy.Observe(100,false)&&!policy.Observe(106,false)&&policy.Observe(112,false)&&!policy.Observe(118,false));
+  policy.Reset();policy.Observe(200,false);policy.Observe(201,false);check(!policy.Observe(202,false)&&policy.Observe(212,false));
+  policy.Observe(300,false);policy.Observe(306,true);policy.Observe(312,false);check(!policy.Observe(318,false));
+  policy.Observe(400,false);policy.Observe(406,false);policy.NetworkChanged();check(!policy.Observe(412,false));
+  policy.Reset();var delays=new List<long>();for(int i=0;i<6;i++)delays.Add(policy.FailedDelay());check(string.Join(",",delays)=="15,30,60,120,240,240");
+  policy.Reset();policy.RecordAttempt();check(policy.FailedDelay()==30);policy.Observe(500,true);check(policy.FailedDelay()==15);}
 }}

@@ -31,4 +31,14 @@ public static string Apply(string config,List<IPAddress> excluded){if(excluded==
  string routes=string.Join(", ",blocks.OrderBy(x=>x.Key).Select(x=>new IPAddress(new[]{(byte)(x.Key>>24),(byte)(x.Key>>16),(byte)(x.Key>>8),(byte)x.Key})+"/"+x.Value));
  return Regex.Replace(config,@"(?m)^AllowedIPs = 0\.0\.0\.0/0, ::/0(?=\r?$)","AllowedIPs = "+routes+", ::/0");}
 static uint Mask(int length){return length==0?0:uint.MaxValue<<(32-length);}
+public static void Tests(Action<bool> check){
+ check(string.Join(",",Parse(" HTTPS://Example.COM/path?q=1\r\n\nexample.com\nwww.example.org.:443\nпример.рф"))=="example.com,www.example.org,xn--e1afmkfd.xn--p1ai");
+ check(BravaRo.Tests.Error(()=>Parse("not a host"))=="Неверный адрес сайта: not a host. Пример: example.com"&&BravaRo.Tests.Error(()=>Parse("10.0.0.1"))!=""&&BravaRo.Tests.Error(()=>Parse("-bad.example"))!="");
+ var many=Enumerable.Range(1,21).Select(i=>"site"+i+".example").ToList();check(Parse(string.Join("\n",many.Take(20))).Count==20&&BravaRo.Tests.Error(()=>Parse(string.Join("\n",many)))=="Можно добавить до 20 сайтов.");
+ check(string.Join(",",Resolve(new List<string>{"www.service.example","missing.invalid"}))=="127.0.0.1");
+ string config="[Interface]\nAddress = 10.8.0.2/32\n[Peer]\nAllowedIPs = 0.0.0.0/0, ::/0\nEndpoint = 203.0.113.10:51820\n";var excluded=new List<IPAddress>{IPAddress.Parse("10.1.2.3"),IPAddress.Parse("10.1.2.4"),IPAddress.Parse("255.255.255.255"),IPAddress.Parse("10.1.2.3")};
+ string applied=Apply(config,excluded),line=applied.Split('\n').First(l=>l.StartsWith("AllowedIPs = "));var routes=line.Substring(13).Split(new[]{", "},StringSplitOptions.None);
+ var ranges=routes.Where(r=>r!="::/0").Select(r=>{var p=r.Split('/');byte[] b=IPAddress.Parse(p[0]).GetAddressBytes();return new KeyValuePair<uint,int>((uint)b[0]<<24|(uint)b[1]<<16|(uint)b[2]<<8|b[3],int.Parse(p[1]));}).ToList();
+ check(routes.Last()=="::/0"&&ranges.Sum(r=>Math.Pow(2,32-r.Value))==Math.Pow(2,32)-3&&!excluded.Any(a=>{byte[] b=a.GetAddressBytes();uint ip=(uint)b[0]<<24|(uint)b[1]<<16|(uint)b[2]<<8|b[3];return ranges.Any(r=>(ip&Mask(r.Value))==r.Key);}));
+ check(applied.Replace(line,"AllowedIPs = 0.0.0.0/0, ::/0")==config&&Apply(config,new List<IPAddress>())==config);}
 }}
