@@ -178,7 +178,7 @@ namespace BravaRo {
             }
         }
         private async Task EndAccess(string message) {
-            // Clearing wanted and recoveryConfig first stops CheckAccess and Recover from
+            // Clearing wanted and recoveryConfig first stops CheckAccess and RecoverTunnel from
             // restarting the tunnel while it is being shut down.
             wanted = false; CancelHealth(); recovery.Reset(); recoveryConfig = null;
             await Perform(new Action(delegate() { tunnel.Stop(); }), message);
