@@ -26,11 +26,12 @@ public static List<IPAddress> Resolve(List<string> hosts){var addresses=new List
 /// that covers every address but the excluded ones, so those go around the tunnel.
 /// </summary>
 public static string Apply(string config,List<IPAddress> excluded){if(excluded==null||excluded.Count==0)return config;var blocks=new List<KeyValuePair<uint,int>>{new KeyValuePair<uint,int>(0,0)};
- foreach(var address in excluded){byte[] b=address.GetAddressBytes();if(b.Length!=4)continue;uint ip=(uint)b[0]<<24|(uint)b[1]<<16|(uint)b[2]<<8|b[3];int i=blocks.FindIndex(x=>(ip&Mask(x.Value))==x.Key);if(i<0)continue;var block=blocks[i];blocks.RemoveAt(i);
+ foreach(var address in excluded){if(address.AddressFamily!=AddressFamily.InterNetwork)continue;uint ip=Number(address);int i=blocks.FindIndex(x=>(ip&Mask(x.Value))==x.Key);if(i<0)continue;var block=blocks[i];blocks.RemoveAt(i);
   for(int length=block.Value+1;length<=32;length++)blocks.Add(new KeyValuePair<uint,int>((ip&Mask(length))^(1u<<(32-length)),length));}
  string routes=string.Join(", ",blocks.OrderBy(x=>x.Key).Select(x=>new IPAddress(new[]{(byte)(x.Key>>24),(byte)(x.Key>>16),(byte)(x.Key>>8),(byte)x.Key})+"/"+x.Value));
  return Regex.Replace(config,@"(?m)^AllowedIPs = 0\.0\.0\.0/0, ::/0(?=\r?$)","AllowedIPs = "+routes+", ::/0");}
 static uint Mask(int length){return length==0?0:uint.MaxValue<<(32-length);}
+static uint Number(IPAddress address){byte[] b=address.GetAddressBytes();return (uint)b[0]<<24|(uint)b[1]<<16|(uint)b[2]<<8|b[3];}
 public static void Tests(Action<bool> check){
  check(string.Join(",",Parse(" HTTPS://Example.COM/path?q=1\r\n\nexample.com\nwww.example.org.:443\nпример.рф"))=="example.com,www.example.org,xn--e1afmkfd.xn--p1ai");
  check(BravaRo.Tests.Error(()=>Parse("not a host"))=="Неверный адрес сайта: not a host. Пример: example.com"&&BravaRo.Tests.Error(()=>Parse("10.0.0.1"))!=""&&BravaRo.Tests.Error(()=>Parse("-bad.example"))!="");
@@ -38,7 +39,7 @@ public static void Tests(Action<bool> check){
  check(string.Join(",",Resolve(new List<string>{"www.service.example","missing.invalid"}))=="127.0.0.1");
  string config="[Interface]\nAddress = 10.8.0.2/32\n[Peer]\nAllowedIPs = 0.0.0.0/0, ::/0\nEndpoint = 203.0.113.10:51820\n";var excluded=new List<IPAddress>{IPAddress.Parse("10.1.2.3"),IPAddress.Parse("10.1.2.4"),IPAddress.Parse("255.255.255.255"),IPAddress.Parse("10.1.2.3")};
  string applied=Apply(config,excluded),line=applied.Split('\n').First(l=>l.StartsWith("AllowedIPs = "));var routes=line.Substring(13).Split(new[]{", "},StringSplitOptions.None);
- var ranges=routes.Where(r=>r!="::/0").Select(r=>{var p=r.Split('/');byte[] b=IPAddress.Parse(p[0]).GetAddressBytes();return new KeyValuePair<uint,int>((uint)b[0]<<24|(uint)b[1]<<16|(uint)b[2]<<8|b[3],int.Parse(p[1]));}).ToList();
- check(routes.Last()=="::/0"&&ranges.Sum(r=>Math.Pow(2,32-r.Value))==Math.Pow(2,32)-3&&!excluded.Any(a=>{byte[] b=a.GetAddressBytes();uint ip=(uint)b[0]<<24|(uint)b[1]<<16|(uint)b[2]<<8|b[3];return ranges.Any(r=>(ip&Mask(r.Value))==r.Key);}));
+ var ranges=routes.Where(r=>r!="::/0").Select(r=>new KeyValuePair<uint,int>(Number(IPAddress.Parse(r.Split('/')[0])),int.Parse(r.Split('/')[1]))).ToList();
+ check(routes.Last()=="::/0"&&ranges.Sum(r=>Math.Pow(2,32-r.Value))==Math.Pow(2,32)-3&&!excluded.Any(a=>ranges.Any(r=>(Number(a)&Mask(r.Value))==r.Key)));
  check(applied.Replace(line,"AllowedIPs = 0.0.0.0/0, ::/0")==config&&Apply(config,new List<IPAddress>())==config);}
 }}
