@@ -336,10 +336,10 @@ namespace BravaRo {
                     if (Data.Text(item, "device_id") == oldId) deviceList.SelectedIndex = deviceRows.Count - 1;
                 }
                 long count = Data.Number(data, "device_count"), limit = Data.Number(data, "device_limit");
-                // This overwrites the organization text set above. The organization name is
+                // The organization text set above stays in front. The organization name is
                 // appended again only when some devices are blocked and the text does not already
-                // start with "Организация:", which after the overwrite is always the case.
-                deviceUsage.Text = "Подключено " + count + " из " + limit + " мест" + (blocked > 0 ? ". Заблокированные устройства занимают место и не могут подключиться." : ".") + (blocked == 0 || deviceUsage.Text.StartsWith("Организация:") ? "" : "\r\nОрганизация: " + Data.Text(Data.Child(data, "organization"), "name"));
+                // start with "Организация:".
+                deviceUsage.Text = (organization.ContainsKey("name") ? deviceUsage.Text + "\r\n" : "") + "Подключено " + count + " из " + limit + " мест" + (blocked > 0 ? ". Заблокированные устройства занимают место и не могут подключиться." : ".") + (blocked == 0 || deviceUsage.Text.StartsWith("Организация:") ? "" : "\r\nОрганизация: " + Data.Text(Data.Child(data, "organization"), "name"));
                 status.Text = deviceRows.Count == 0 ? "Подключённых устройств пока нет." : "Устройства обновлены.";
             } catch (Exception error) { status.Text = Friendly(error); }
             finally { busy = false; UpdateView(); }

@@ -161,14 +161,17 @@ internal sealed partial class MainWindow:Form{
         if(MessageBox.Show(this,"Отозвать доступ «"+name+"»? "+notice,"Есть Енот",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning)!=DialogResult.OK)return;
         // Computed before the request so the status message still reflects the selected row after
         // the list refreshes.
-        bool self=Data.Text(row,"device_id")==Data.DeviceId();
+        bool self=Data.Text(row,"device_id")==Data.DeviceId(),revoked=false;
         await Perform(delegate{
             string id=Data.Text(row,"device_id");
             api.Request("vpn/revoke",new{device_id=id},true);
             // Revoking this computer also stops the tunnel and clears wanted so Background does
             // not try to reconnect.
             if(id==Data.DeviceId()){wanted=false;recovery.Reset();tunnel.Stop();}
+            revoked=true;
         },"");
+        // A failed or skipped request keeps Perform's status text and the list as it is.
+        if(!revoked)return;
         if(self){status.Text="Отозван доступ этого устройства. Войди снова, если нужно продолжить.";
         }else{status.Text="Выбранное устройство отключено и удалено.";}
         await RefreshDevices();

@@ -56,6 +56,9 @@ namespace BravaRo {
                 check(w.deviceRows.Count == 1 && Data.Text(w.deviceRows[0], "device_id") == Data.DeviceId() && Data.Text(w.deviceRows[0], "name") == "Компьютер Windows");
                 w.deviceList.SelectedIndex = 0; Answer(form => form.Controls.OfType<TextBox>().First().Text = "Ноутбук"); Wait(w.RenameDevice());
                 check(Data.Text(w.deviceRows[0], "name") == "Ноутбук");
+                // The stand-in refuses vpn/revoke: its error stays on the status line.
+                w.deviceList.SelectedIndex = 0; Answer(null); Wait(w.RevokeDevice());
+                check(w.status.Text == "Неизвестный запрос." && !Data.Flag(w.deviceRows[0], "blocked"));
                 w.deviceList.SelectedIndex = 0; Answer(null); Wait(w.RemoveDevice());
                 bool revoked = Data.Flag(w.deviceRows[0], "blocked");
                 w.deviceList.SelectedIndex = 0; Answer(null); Wait(w.RemoveDevice());
