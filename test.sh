@@ -3,8 +3,8 @@
 # (--test), whose last line reads "N passed, N failed". Needs the stand-ins (see README.md).
 set -eu
 cd "$(dirname "$0")"
-dotnet build 001_part/CalbevanSetup.csproj -nologo -v q
-exe=002_BravaRo/bin/Debug/net48/BravaRo.exe
+dotnet build CalbevanSetup/CalbevanSetup.csproj -nologo -v q
+exe=BravaRo/bin/Debug/net48/BravaRo.exe
 smoke="$(mktemp -d)/smoke.txt"
 xvfb-run -a mono "$exe" --ui-smoke "$smoke" || { cat "$smoke"; exit 1; }
 cat "$smoke"; echo
