@@ -44,7 +44,7 @@ namespace BravaRo {
    root.RowStyles.Add(new RowStyle(SizeType.Absolute, 0)); root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
    Controls.Add(root);
    var header = new Panel { Dock = DockStyle.Fill };root.Controls.Add(header, 0, 0);
-   using(var liveIcon=Assembly.GetExecutingAssembly().GetManifestResourceStream("CalbevanLogo"))using(var src=Image.FromStream(liveIcon))header.Controls.Add(new PictureBox{Image=new Bitmap(src),SizeMode=PictureBoxSizeMode.Zoom,Left=16,Top=6,Width=64,Height=64});
+   using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("CalbevanLogo"))using(var image=Image.FromStream(stream))header.Controls.Add(new PictureBox{Image=new Bitmap(image),SizeMode=PictureBoxSizeMode.Zoom,Left=16,Top=6,Width=64,Height=64});
    var title = new Label { Text = "Енот VPN",
     Font = new Font("Segoe UI Semibold", 26), ForeColor = ForeColor,
     Left = 92, Top = 6, Width = 390, Height = 64,

@@ -70,7 +70,7 @@ namespace BravaRo
             // The original connect button is taken out of its group and disposed before the
             // PowerButton replaces it. Later code casts connect to PowerButton.
             connectionControls.Remove(connect); connect.Dispose();
-            connect = new PowerButton(); connect.Click += Button_Click;
+            connect = new PowerButton(); connect.Click += PowerButtonClick;
             home.Controls.Add(connect);
             powerCaption = DesktopLabel(home, "Включить VPN", 20, lime);
             powerCaption.TextAlign = ContentAlignment.MiddleCenter;

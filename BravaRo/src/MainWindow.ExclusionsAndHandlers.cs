@@ -225,8 +225,8 @@ namespace BravaRo {
             NetworkSafety.Check();
             if (!tunnel.Available) throw new Exception("Запусти «Установить Енот» из папки программы: нужен компонент VPN.");
             api.Refresh();
-            Dictionary<string, object> plan = Data.Child(api.Session, "subscription");
-            if (!Data.Flag(plan, "active")) throw new Exception("Выбери и оплати подписку на сайте, затем нажми «Обновить подписку».");
+            Dictionary<string, object> subscription = Data.Child(api.Session, "subscription");
+            if (!Data.Flag(subscription, "active")) throw new Exception("Выбери и оплати подписку на сайте, затем нажми «Обновить подписку».");
             Dictionary<string, object> config = api.Request("vpn/config", new { device_id = Data.DeviceId() }, true);
             NameThisComputer();
             // The config must name the expected country, this device, and an expiry later than

@@ -40,14 +40,14 @@ internal sealed partial class MainWindow:Form{
         if(!tunnel.Running){
             if(!autoRecover.Checked)return;
             // pollRunning keeps Background from starting a second check while this one awaits.
-            pollRunning=true;int generation=healthGeneration;string account=Data.Text(api.Session,"token");bool internet=false;
+            pollRunning=true;int generation=healthGeneration;string token=Data.Text(api.Session,"token");bool internet=false;
             try{
                 internet=await Task.Run(()=>InternetCheck.WithoutTunnel());
             }finally{pollRunning=false;}
             // The session token and healthGeneration are captured before the await; if the account
             // changed or a network change bumped the generation during the check, the result is
             // stale and is dropped.
-            if(!wanted||closing||busy||generation!=healthGeneration||account!=Data.Text(api.Session,"token"))return;
+            if(!wanted||closing||busy||generation!=healthGeneration||token!=Data.Text(api.Session,"token"))return;
             if(!internet){
                 // No internet without the tunnel: the tunnel is not restarted, and the next
                 // attempt is pushed back 15 units.

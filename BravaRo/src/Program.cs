@@ -80,7 +80,7 @@ namespace BravaRo {
 
     sealed partial class MainWindow : Form {
         static string UrlPart(string value) { return Uri.EscapeDataString(value); }
-        private async Task UseVpnCode() {
+        private async Task BlockOrRestoreDevice() {
             if (busy) return; Dictionary<string, object> row = SelectedDevice();
             if (row == null) { status.Text = "Выбери устройство в списке."; return; }
             // The same button restores a blocked device or revokes an active one, depending on the
@@ -94,7 +94,7 @@ namespace BravaRo {
             await Perform(new Action(delegate() { api.Request("vpn/devices/" + UrlPart(Data.Text(row, "id")) + "/block", "{}"); }), "Устройство отключено.");
             await RefreshDevices();
         }
-        private async void Button_Click(object s, EventArgs e) {
+        private async void PowerButtonClick(object s, EventArgs e) {
             // Without a valid session the sign-in page is shown, unless a tunnel is running or
             // wanted, so an active connection can still be turned off.
             if (!api.ValidSession() && !tunnel.Running && !wanted) {
@@ -120,9 +120,9 @@ namespace BravaRo {
                 Dictionary<string, object>[] result = await Task.Run<Dictionary<string, object>[]>(delegate() {
                     // A separate background Api instance keeps these checks apart from the shared
                     // api object used by UI actions.
-                    Api request = new Api { Background = true, Session = session };
-                    Dictionary<string, object> account = request.Request("me", null, true);
-                    Dictionary<string, object> registry = request.Request("vpn/devices", null, true);
+                    Api backgroundApi = new Api { Background = true, Session = session };
+                    Dictionary<string, object> account = backgroundApi.Request("me", null, true);
+                    Dictionary<string, object> registry = backgroundApi.Request("vpn/devices", null, true);
                     return new Dictionary<string, object>[] { account, registry };
                 });
                 // The background check can outlive the state it was started for; results are
