@@ -25,8 +25,7 @@ internal sealed partial class MainWindow : Form
         try
         {
             Data.Save("updates.bin", new Pair<long, Dictionary<string, object>>(updateAttempt, release));
-            Dictionary<string, object> fetched = await Task.Run(() => AppUpdates.Fetch());
-            Dictionary<string, object> result = fetched;
+            Dictionary<string, object> result = await Task.Run(() => AppUpdates.Fetch());
             // The window may have closed while the fetch ran on a worker thread; touching controls
             // after disposal would throw, so the result is dropped.
             if (closing || IsDisposed) return;

@@ -54,7 +54,7 @@ namespace BravaRo {
    root.Controls.Add(status, 0, 1);
    // The banner is placed explicitly in row 2, because the Button helper has already added it to
    // the root panel.
-   updateBanner = Button(root, "Есть новая версия — обновить", 470, OpenUpdate, false);updateBanner.Dock = DockStyle.Fill;root.SetCellPosition(updateBanner, new TableLayoutPanelCellPosition(0, 2));;updateBanner.Visible = false;
+   updateBanner = Button(root, "Есть новая версия — обновить", 470, OpenUpdate, false);updateBanner.Dock = DockStyle.Fill;root.SetCellPosition(updateBanner, new TableLayoutPanelCellPosition(0, 2));updateBanner.Visible = false;
    pages = new TabControl { Dock = DockStyle.Fill,
     Font = new Font("Segoe UI", 12), Padding = new Point(12, 8) };root.Controls.Add(pages, 0, 3);pages.Font = new Font("Segoe UI Semibold", 11);pages.DrawMode = TabDrawMode.OwnerDrawFixed;pages.SizeMode = TabSizeMode.Fixed;pages.ItemSize = new Size(115, 42);pages.DrawItem += (sender, e) => {if (e.Index < 0) return;bool selected = e.Index == pages.SelectedIndex;using(var back=new SolidBrush(selected ? Color.FromArgb(27, 37, 31) : bg)) e.Graphics.FillRectangle(back, e.Bounds);TextRenderer.DrawText(e.Graphics, pages.TabPages[e.Index].Text, pages.Font, e.Bounds, selected ? lime : muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);};
    var vpn = Page("VPN"); var plan = Page("Подписка");

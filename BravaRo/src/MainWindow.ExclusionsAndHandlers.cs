@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using BravaRo;
 namespace BravaRo {
     sealed partial class MainWindow : Form {
         void InitExceptionsUi(FlowLayoutPanel page) {
@@ -164,7 +163,7 @@ namespace BravaRo {
         /// Enter triggers connect only on the first page with a valid session, login there
         /// otherwise, and nothing on other pages.
         /// </summary>
-        void UpdateAcceptButton (object s, EventArgs e) { AcceptButton = pages.SelectedIndex == 0 ? (api.ValidSession() ? (IButtonControl)connect : (IButtonControl)login) : null; }
+        void UpdateAcceptButton (object s, EventArgs e) { AcceptButton = pages.SelectedIndex == 0 ? (api.ValidSession() ? connect : login) : null; }
         Task SignIn () { return Authenticate(false); }
         Task Register () { return Authenticate(true); }
         static void OpenPasswordRecovery () { Open("https://entry.vpn-service.example/api/v1/password/recovery"); }

@@ -59,7 +59,7 @@ namespace BravaRo {
             // Enter acts as a shortcut only on the first page: it connects when signed in and logs
             // in otherwise. On other pages AcceptButton is cleared, so Enter does not trigger
             // either button there.
-            AcceptButton = pages.SelectedIndex == 0 ? (signed ? (IButtonControl)connect : login) : null;
+            AcceptButton = pages.SelectedIndex == 0 ? (signed ? connect : login) : null;
             foreach (Control control in connectionControls) control.Visible = signed;
             subscriptionSummary.Text = signed ? (Data.Flag(subscriptionData, "active") && expires > Data.Now ? "Подписка · " + SubscriptionView.Remaining(expires, Data.Now) : "Подписка не активна · выбери тариф") : "Войди, чтобы подключить VPN";
             login.Enabled = register.Enabled = !busy;

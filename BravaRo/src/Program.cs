@@ -87,11 +87,11 @@ namespace BravaRo {
             // selected row.
             if (Data.Flag(row, "blocked")) {
                 if (MessageBox.Show(this, "Восстановить доступ? После этого включи VPN на устройстве. Нужны активная подписка и свободное место.", "Восстановление доступа", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-                await Perform(new Action(delegate() { api.Request("vpn/devices/" + UrlPart(Data.Text(row, "id")) + "/restore", "{}"); }), "Доступ восстановлен. Включи VPN на устройстве."); await RefreshDevices();
+                await Perform(delegate { api.Request("vpn/devices/" + UrlPart(Data.Text(row, "id")) + "/restore", "{}"); }, "Доступ восстановлен. Включи VPN на устройстве."); await RefreshDevices();
                 return;
             }
             if (MessageBox.Show(this, "Отозвать доступ «" + deviceList.SelectedItem + "»? Место освободится. Устройство не подключится до восстановления доступа. Для приглашённого пользователя потребуется новое приглашение.", "Отзыв доступа", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            await Perform(new Action(delegate() { api.Request("vpn/devices/" + UrlPart(Data.Text(row, "id")) + "/block", "{}"); }), "Устройство отключено.");
+            await Perform(delegate { api.Request("vpn/devices/" + UrlPart(Data.Text(row, "id")) + "/block", "{}"); }, "Устройство отключено.");
             await RefreshDevices();
         }
         private async void PowerButtonClick(object s, EventArgs e) {
@@ -181,7 +181,7 @@ namespace BravaRo {
             // Clearing wanted and recoveryConfig first stops CheckAccess and RecoverTunnel from
             // restarting the tunnel while it is being shut down.
             wanted = false; CancelHealth(); recovery.Reset(); recoveryConfig = null;
-            await Perform(new Action(delegate() { tunnel.Stop(); }), message);
+            await Perform(delegate { tunnel.Stop(); }, message);
         }
         private async Task NextUpdateStep() {
             // The update is opened only after the release passes validation; otherwise a fresh
