@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace BravaRo {
     internal sealed partial class MainWindow : Form {
         /// <summary>
-        /// One test a job, each through the window's own methods against the stand-ins, in the order
+        /// The window's jobs, each tested through its own methods against the stand-ins, in the order
         /// a new user meets them. Needs a display (xvfb-run).
         /// </summary>
         public static void Tests(Action<bool> check) {
